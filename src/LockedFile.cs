@@ -109,10 +109,10 @@ namespace LockedFiles
                         while (NativeMethods.PssWalkSnapshot(snapshotHandle, PSS_WALK_INFORMATION_CLASS.PSS_WALK_HANDLES, walkMarkerHandle, entryPointer, sizeOfStructure) == 0)
                         {
                             PSS_HANDLE_ENTRY entry = (PSS_HANDLE_ENTRY)Marshal.PtrToStructure(entryPointer, typeof(PSS_HANDLE_ENTRY));
-                            // TypeNameLength counts bytes. For example, 10 bytes is 5 UTF-16
-                            // units, and one fewer (4 chars) is read and compared with "File".
+                            // TypeNameLength counts bytes without a terminator. For example, 8
+                            // bytes is 4 UTF-16 units (4 chars), read and compared with "File".
                             if (entry.TypeNameLength != 0 && 
-                                Marshal.PtrToStringUni(entry.TypeName, entry.TypeNameLength / 2 - 1) == "File")
+                                Marshal.PtrToStringUni(entry.TypeName, entry.TypeNameLength / 2) == "File")
                             {
                                 IntPtr entryHandle = entry.Handle;
                                 SafeFileHandle currentProcessCopyHandle;

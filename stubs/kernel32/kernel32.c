@@ -130,7 +130,8 @@ uint32_t PssWalkSnapshot(snapshot *taken, int32_t information_class, size_t *mar
     entry.Handle = atoi(taken->descriptors[(*marker)++]->d_name);
     if (taken->with_type_name) {
         entry.Flags = PSS_HANDLE_HAVE_TYPE;
-        entry.TypeNameLength = sizeof file_type_name;
+        /* In bytes, without the terminator. */
+        entry.TypeNameLength = sizeof file_type_name - sizeof *file_type_name;
         entry.TypeName = file_type_name;
     }
     memcpy(buffer, &entry, sizeof entry);
