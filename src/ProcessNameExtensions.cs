@@ -43,7 +43,12 @@ namespace LockedFiles
 
             if (friendlyName == null)
             {
-                friendlyName = process.ProcessName;
+                try
+                {
+                    // Throws once the process has exited, if its name was not read before.
+                    friendlyName = process.ProcessName;
+                }
+                catch { }
             }
 
             // If all fail
