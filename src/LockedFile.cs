@@ -114,11 +114,10 @@ namespace LockedFiles
                             if (entry.TypeNameLength != 0 && 
                                 Marshal.PtrToStringUni(entry.TypeName, entry.TypeNameLength / 2) == "File")
                             {
-                                IntPtr entryHandle = entry.Handle;
                                 SafeFileHandle currentProcessCopyHandle;
                                 // The handle only has meaning inside the owning process, so it is
                                 // copied into this process before being queried.
-                                bool success = NativeMethods.DuplicateHandle(processHandle, entryHandle, Process.GetCurrentProcess().Handle, out currentProcessCopyHandle, 0, false, DUPLICATE_HANDLE_FLAGS.DUPLICATE_SAME_ACCESS);
+                                bool success = NativeMethods.DuplicateHandle(processHandle, entry.Handle, Process.GetCurrentProcess().Handle, out currentProcessCopyHandle, 0, false, DUPLICATE_HANDLE_FLAGS.DUPLICATE_SAME_ACCESS);
                                 if (success)
                                 {
                                     using (currentProcessCopyHandle)
